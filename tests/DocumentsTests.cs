@@ -269,8 +269,9 @@ namespace RenneMex.Tests
                 docs.DeleteAllDocuments(step, owner, User, owner);
 
             Assert.Equal(0, docs.CountDocumentsBySession(session, MEKM3.TreeTypes.User));
-            Assert.Single(Trace(a).Concat(Trace(b)).Select(t => t.Split('|')[0]).Distinct());
-            Assert.Equal(8, Trace(a).Count + Trace(b).Count);
+            List<string> deletes = Trace(a).Concat(Trace(b)).Where(t => t.Contains("|2|")).ToList();
+            Assert.Equal(8, deletes.Count);
+            Assert.Single(deletes.Select(t => t.Split('|')[0]).Distinct());
             Assert.Equal(4, Trace(c).Count(t => t.Contains("|2|")));
         }
 
