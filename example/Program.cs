@@ -56,13 +56,14 @@ namespace Example
             Console.WriteLine("added user " + user);
 
             string name = Path.GetFileName(args[0]);
+            byte[] input = File.ReadAllBytes(args[0]);
             byte[] zip = LannezoZipDocuments.GetZipArray(args[0]);
-            Console.WriteLine("zipped " + name + ": " + new FileInfo(args[0]).Length + " -> " + zip.Length + " bytes");
+            Console.WriteLine("zipped " + name + ": " + input.Length + " -> " + zip.Length + " bytes");
 
             using (Documents docs = new Documents(cs, new MekmDB.MekmDt(cs)))
             {
                 Guid id = docs.AddDocument(MEKM3.TreeTypes.User, user, name, "Example", "stored by the example",
-                    zip, (int)new FileInfo(args[0]).Length, zip.Length, user);
+                    zip, input.Length, zip.Length, user);
                 Console.WriteLine("stored document " + id);
 
                 DataSetDocuments.DocumentsListDataTable list = new DataSetDocuments.DocumentsListDataTable();
@@ -74,7 +75,7 @@ namespace Example
                 string file;
                 using (LannezoZipDocuments zips = new LannezoZipDocuments())
                     file = zips.UnZipArray(null, back, Path.Combine("unzipped", name), true, false);
-                bool same = File.ReadAllBytes(file).SequenceEqual(File.ReadAllBytes(args[0]));
+                bool same = File.ReadAllBytes(file).SequenceEqual(input);
                 Console.WriteLine("unzipped to " + Path.GetFullPath(file) + (same ? ", equal to the input" : ", DIFFERENT from the input"));
                 return same ? 0 : 1;
             }
