@@ -100,8 +100,9 @@ namespace RenneMex
             public Guid DocumentID { get { return Get<Guid>("DocumentID"); } }
             public string Name { get { return Get<string>("Name"); } }
             public Guid Icon { get { return Get<Guid>("Icon"); } }
-            public string Type { get { return Get<string>("Type"); } }
-            public string Description { get { return Get<string>("Description"); } }
+            // Type and Description give "" for NULL, as the designer's NullValue (Empty) does.
+            public string Type { get { return IsNull("Type") ? "" : (string)this["Type"]; } }
+            public string Description { get { return IsNull("Description") ? "" : (string)this["Description"]; } }
             public Guid ParentID { get { return Get<Guid>("ParentID"); } }
             public Guid Owner { get { return Get<Guid>("Owner"); } }
             public string OwnerName { get { return Get<string>("OwnerName"); } set { this["OwnerName"] = value; } }

@@ -243,6 +243,10 @@ namespace RenneMex.Tests
             Assert.Single(Trace(id), t => t.Contains("|1|"));
             Assert.Contains(Trace(id), t => t.EndsWith("|1|Documents.Name|a|renamed"));
             Assert.Empty(Trace(unknown));
+
+            Guid bare = docs.AddDocument(User, Guid.NewGuid(), parent, "b", null, null, Content, 21, 3, owner);
+            docs.EditDocument(bare, parent, "b", Guid.Empty, "Scan", "described", owner);
+            Assert.Equal(2, Trace(bare).Count(t => t.Contains("|1|")));
         }
 
         [Fact]

@@ -1,9 +1,9 @@
 // Stand-in for SQL Server, for the RenneMex tests and example: speaks enough TDS 7.4 (MS-TDS) for
 // System.Data.SqlClient and runs the statements on SQLite (Mono.Data.Sqlite), unchanged but for
-// "(max)" dropped. One in-memory database, made at start from the schema file, is shared by all
-// connections, and requests run one at a time. So a transaction is that one database's: while it is
-// open, other connections' statements belong to it too. A connection that goes away, or is reset
-// from the pool, with one open has it rolled back.
+// "(max)" dropped and CURRENT_TIMESTAMP in local time. One in-memory database, made at start
+// from the schema file, is shared by all connections, and requests run one at a time. So a
+// transaction is that one database's: while it is open, other connections' statements belong to
+// it too. A connection that goes away, or is reset from the pool, with one open has it rolled back.
 // Usage: mono SqlServer.exe [port (1433)] [schema.sql (the repository's src/DataSetDocuments.sql)]
 using System;
 using System.Collections.Generic;
@@ -63,10 +63,12 @@ internal sealed class Program
         return Regex.IsMatch(s, pattern, RegexOptions.IgnoreCase);
     }
 
-    // The statements of a batch: split on ';' outside '...' and "--" comments, "(max)" dropped.
+    // The statements of a batch: split on ';' outside '...' and "--" comments, "(max)" dropped,
+    // CURRENT_TIMESTAMP in local time to the millisecond as SQL Server gives it (SQLite's is UTC).
     static List<string> Split(string sql)
     {
         sql = Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase) + ";";
+        sql = Regex.Replace(sql, @"\bCURRENT_TIMESTAMP\b", "(strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime'))", RegexOptions.IgnoreCase);
         var list = new List<string>();
         for (int i = 0, start = 0, end; i < sql.Length; i = end + 1)
         {
