@@ -13,7 +13,7 @@ using Xunit;
 namespace RenneMex.Tests
 {
     /// <summary>
-    /// Runs the document jobs through Documents on the SQL Server stand-in. Every test makes its own
+    /// Runs the calls of Documents on the SQL Server stand-in. Every test makes its own
     /// users and parents, so the shared database needs no cleaning.
     /// </summary>
     public class DocumentsTests : IDisposable
